@@ -79,6 +79,7 @@ namespace BuildYourFuture
         Process proc = null;
         readonly StringBuilder procOut = new StringBuilder();
         volatile bool downloadDone = false;
+        volatile int downloadRun = 0;
         volatile string downloadError = null;
         DateTime updaterLogStamp;
 
@@ -682,6 +683,7 @@ namespace BuildYourFuture
             workTimer.Stop();
             try
             {
+                proc?.Dispose();
                 proc = StartEngine("account login -u \"" + email + "\"", true);
             }
             catch (Exception ex)
@@ -899,7 +901,8 @@ namespace BuildYourFuture
         void StartDownload(bool needIpa)
         {
             // These are reset before the thread starts, so a result left over from an earlier
-            // check cannot satisfy the next wait.
+            // check cannot satisfy the next wait; only the newest run sets them afterwards.
+            int run = ++downloadRun;
             downloadDone = false;
             downloadError = null;
             new Thread(() =>
@@ -934,18 +937,19 @@ namespace BuildYourFuture
                         }
                     }
                 }
-                catch (Exception ex) { downloadError = ex.Message; }
+                catch (Exception ex) { if (run == downloadRun) downloadError = ex.Message; }
                 // Set even after an exception, so UpdateTick stops waiting and reads
                 // downloadError. Both flags are volatile because the UI timer reads them from
                 // another thread.
-                downloadDone = true;
+                if (run == downloadRun) downloadDone = true;
             }) { IsBackground = true }.Start();
         }
 
         void StartCountdown()
         {
-            // Five 1-second ticks; the refresh starts on the tick that brings count to 0.
-            phase = "countdown"; count = 5;
+            // Five 1-second ticks; the refresh starts on the tick that brings count to 0. The
+            // countdown counts as an automatic attempt, so a cancelled one is not restarted by Poll.
+            phase = "countdown"; count = 5; lastAutoAttempt = DateTime.Now;
             refreshBtn.IsEnabled = true;
             refreshBtn.Content = "Cancel  (auto-refresh in " + count + ")";
             SetStatus("Auto-refresh: installing the newest version...", "#7090FF");
@@ -1018,6 +1022,7 @@ namespace BuildYourFuture
             { RefreshFailed("Your iPhone isn't ready: unlock it, tap Trust if it asks, and try again."); return; }
             try
             {
+                proc?.Dispose();
                 proc = StartEngine("sign --package \"" + ipa + "\" --apple-id --register-and-install --udid " +
                     engineUdid + " --custom-identifier com.belvavio.selfimprovement", false);
             }
