@@ -166,7 +166,7 @@ namespace BuildYourFuture
                 : "Installs Build Your Future from buildyourfuture.example. Signs with your Apple ID (built-in engine). No Sideloadly needed.";
             SetupTray();
 
-            ((Grid)Find<Grid>("TitleBar")).MouseLeftButtonDown += (s, e) => { try { win.DragMove(); } catch { } };
+            Find<Grid>("TitleBar").MouseLeftButtonDown += (s, e) => { try { win.DragMove(); } catch { } };
             minBtn.Click += (s, e) => win.Hide();
             closeBtn.Click += (s, e) =>
             {
@@ -351,8 +351,7 @@ namespace BuildYourFuture
 
         string LastUdid()
         {
-            var all = LoadState();
-            return all.Keys.LastOrDefault();
+            return LoadState().Keys.LastOrDefault();
         }
 
         DateTime? InstalledAt(string id)
