@@ -1023,7 +1023,7 @@ namespace BuildYourFuture
             {
                 proc?.Dispose();
                 proc = StartEngine("sign --package \"" + ipa + "\" --apple-id --register-and-install --udid " +
-                    engineUdid + " --custom-identifier com.belvavio.selfimprovement", false);
+                    engineUdid + " --custom-identifier " + BundleId, false);
             }
             catch (Exception ex) { RefreshFailed("Couldn't start the engine: " + ex.Message); return; }
             Log("Engine started for " + udid + " (" + version + ", " + Path.GetFileName(source) + ")");
