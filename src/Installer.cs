@@ -1045,9 +1045,9 @@ namespace BuildYourFuture
             if (shown != null)
             {
                 // Show the last line the engine printed.
-                string shown2 = CleanLine(shown);
-                if (shown2.Length > 110) shown2 = shown2.Substring(0, 110) + "...";
-                SetStatus("Installing " + version + "...  " + shown2, "#7090FF");
+                string cleaned = CleanLine(shown);
+                if (cleaned.Length > 110) cleaned = cleaned.Substring(0, 110) + "...";
+                SetStatus("Installing " + version + "...  " + cleaned, "#7090FF");
             }
             // The engine gets 300 s in total, measured from the `started` reset in UpdateTick,
             // before it is killed.
