@@ -1152,14 +1152,14 @@ namespace BuildYourFuture
                     int? left = DaysLeft(udid);
                     // Unlike on arrival, a phone with no record does not count here. A
                     // never-installed phone is only auto-refreshed when it is plugged in.
-                    bool lowOrFresh = left != null && left <= OpenAtDaysLeft;
+                    bool fewDaysLeft = left != null && left <= OpenAtDaysLeft;
                     bool newVersion = HasNewVersion(udid);
                     // At most one automatic attempt per 60 minutes, so a failing refresh is not
                     // retried every 3-second poll.
-                    if ((lowOrFresh || newVersion) && (DateTime.Now - lastAutoAttempt).TotalMinutes > 60)
+                    if ((fewDaysLeft || newVersion) && (DateTime.Now - lastAutoAttempt).TotalMinutes > 60)
                     {
                         lastAutoAttempt = DateTime.Now;
-                        if (lowOrFresh) { ShowMain(); StartRefresh("auto (" + left.Value + " days left)"); }
+                        if (fewDaysLeft) { ShowMain(); StartRefresh("auto (" + left.Value + " days left)"); }
                         else StartRefresh("quiet (new version " + NewestVersion() + ")");
                     }
                 }
